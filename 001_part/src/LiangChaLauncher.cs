@@ -87,17 +87,15 @@ internal class LiangChaLauncher
             UpdatesLiveHtml = Path.Combine(UpdatesDir, "live.html");
             UpdatesLiveSync = Path.Combine(UpdatesDir, "live-sync.exe");
 
+            string envLog = Environment.GetEnvironmentVariable("LIANGCHA_LOG");
+            LogPath = string.IsNullOrEmpty(envLog) ? Path.Combine(base_, "launcher.log") : envLog;
+            try { Directory.CreateDirectory(Path.GetDirectoryName(LogPath)); } catch {}
             byte[] html = ReadEmbedded(RES_HTML);
-            // LogPath is not set yet here, so this Log call writes nothing. Only the message box
-            // reports the problem.
             if (html == null) { Log("EMBEDDED HTML MISSING"); MessageBox.Show("内置网页文件缺失，请重新获取 exe 文件。", "galrivan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
             string embeddedVersion = ReadVersion(html);
             string envHtml = Environment.GetEnvironmentVariable("LIANGCHA_HTML");
             if (!string.IsNullOrEmpty(envHtml)) LiveHtmlPath = envHtml;
-            string envLog = Environment.GetEnvironmentVariable("LIANGCHA_LOG");
-            LogPath = string.IsNullOrEmpty(envLog) ? Path.Combine(base_, "launcher.log") : envLog;
-            try { Directory.CreateDirectory(Path.GetDirectoryName(LogPath)); } catch {}
             Log("== launch == version=" + (embeddedVersion ?? "?") + " profile=" + profileDir);
 
             Directory.CreateDirectory(profileDir);
