@@ -44,6 +44,11 @@ public class SetupTests : TempFolderTest
         return shown;
     }
 
+    void WaitForLauncherStart()
+    {
+        WaitFor(() => File.Exists(launcherLog) && File.ReadAllText(launcherLog).Contains("== launch =="));
+    }
+
     [Fact]
     public void InstallWritesTheBuiltLauncherAndOpensIt()
     {
@@ -54,7 +59,7 @@ public class SetupTests : TempFolderTest
         Assert.Equal(2, shown.Count);
         Assert.StartsWith("创建桌面快捷方式失败：", shown[0]);
         Assert.StartsWith("安装完成！", shown[1]);
-        WaitFor(() => File.Exists(launcherLog) && File.ReadAllText(launcherLog).Contains("== launch =="));
+        WaitForLauncherStart();
     }
 
     [Fact]
@@ -66,7 +71,7 @@ public class SetupTests : TempFolderTest
         Directory.CreateDirectory(appDir);
         File.Copy(Path.Combine(BinDir, "LiangChaLauncher.exe"), exePath);
         Assert.Empty(Click("打开软件", DialogResult.OK));
-        WaitFor(() => File.Exists(launcherLog) && File.ReadAllText(launcherLog).Contains("== launch =="));
+        WaitForLauncherStart();
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -37,8 +36,8 @@ internal class LiangChaSync
         byte[] body = Encoding.UTF8.GetBytes(status ? "{\"version\": " + SYNC_VERSION + "}" : "not found");
         string head = "HTTP/1.1 " + (status ? "200 OK" : "404 Not Found") + "\r\nContent-Type: " + (status ? "application/json" : "text/plain")
             + "; charset=utf-8\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n";
-        byte[] h2 = Encoding.ASCII.GetBytes(head);
-        ns.Write(h2, 0, h2.Length);
+        byte[] headBytes = Encoding.ASCII.GetBytes(head);
+        ns.Write(headBytes, 0, headBytes.Length);
         ns.Write(body, 0, body.Length);
     }
 }
