@@ -190,15 +190,16 @@ internal class LiangChaLauncher
         {
             // 同步更新：拉起 updates\ 里更新版的同步服务（需比内置的新）
             int syncAppliedSyncVer = MaxAppliedSyncVersion();
-            // The target is whichever is higher: the embedded version or the highest applied
-            // synced version. This matches the choice of bytes below.
-            int syncExpectedVersion = Math.Max(EMBEDDED_SYNC_VERSION, syncAppliedSyncVer);
+            // The target is the version of the bytes chosen below: the applied synced version
+            // once live-sync.exe is read, else the embedded one.
+            int syncExpectedVersion = EMBEDDED_SYNC_VERSION;
             byte[] sync = ReadEmbedded(RES_SYNC);
             if (syncAppliedSyncVer > EMBEDDED_SYNC_VERSION && File.Exists(UpdatesLiveSync))
             {
                 try
                 {
                     sync = File.ReadAllBytes(UpdatesLiveSync);
+                    syncExpectedVersion = syncAppliedSyncVer;
                     Log("使用同步更新的同步服务（v" + syncAppliedSyncVer + " > 内置 v" + EMBEDDED_SYNC_VERSION + "）");
                 }
                 catch (Exception syncReadEx)
