@@ -26,11 +26,8 @@ internal class LiangChaLauncher
 
     static void Main()
     {
-        string base_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiangChaApp");
-        string appDirCheck = Path.Combine(base_, "app");
-        string envAppCheck = Environment.GetEnvironmentVariable("LIANGCHA_APP_DIR");
-        if (!string.IsNullOrEmpty(envAppCheck)) appDirCheck = envAppCheck;
-        string profileDirCheck = Path.Combine(base_, "profile-main");
+        string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiangChaApp");
+        string profileDir = Path.Combine(baseDir, "profile-main");
 
         // This check runs before the mutex. It finds an Edge app window on this profile and page
         // even when no launcher instance is holding the mutex. A match is any msedge command line
@@ -40,14 +37,12 @@ internal class LiangChaLauncher
         foreach (Process p in edges)
         {
             try {
-                string q = "root\\CIMV2";
-                string s = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id;
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(q, s))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id))
                 {
                     foreach (ManagementObject mo in searcher.Get())
                     {
                         string cmd = mo["CommandLine"] as string;
-                        if (cmd != null && cmd.Contains(profileDirCheck) && cmd.Contains("galrivan.html"))
+                        if (cmd != null && cmd.Contains(profileDir) && cmd.Contains("galrivan.html"))
                         {
                             try { MessageBox.Show("亲爱的用户 您已经打开过此软件了", "galrivan", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch {}
                             return;
@@ -67,19 +62,18 @@ internal class LiangChaLauncher
                 try { MessageBox.Show("亲爱的用户 您已经打开过此软件了", "galrivan", MessageBoxButtons.OK, MessageBoxIcon.Information); } catch {}
                 return;
             }
-            MainCore(singleInstanceMutex, profileDirCheck);
+            MainCore(singleInstanceMutex, profileDir);
         }
     }
 
-    static void MainCore(Mutex singleInstanceMutex, string profileDirCheck)
+    static void MainCore(Mutex singleInstanceMutex, string profileDir)
     {
         try
         {
-            string base_ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiangChaApp");
-            string appDir = Path.Combine(base_, "app");
+            string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiangChaApp");
+            string appDir = Path.Combine(baseDir, "app");
             string envApp = Environment.GetEnvironmentVariable("LIANGCHA_APP_DIR");
             if (!string.IsNullOrEmpty(envApp)) appDir = envApp;
-            string profileDir = profileDirCheck;
             Directory.CreateDirectory(appDir);
             LiveHtmlPath = Path.Combine(appDir, "galrivan.html");
             UpdatesDir = Path.Combine(appDir, "updates");
@@ -88,7 +82,7 @@ internal class LiangChaLauncher
             UpdatesLiveSync = Path.Combine(UpdatesDir, "live-sync.exe");
 
             string envLog = Environment.GetEnvironmentVariable("LIANGCHA_LOG");
-            LogPath = string.IsNullOrEmpty(envLog) ? Path.Combine(base_, "launcher.log") : envLog;
+            LogPath = string.IsNullOrEmpty(envLog) ? Path.Combine(baseDir, "launcher.log") : envLog;
             try { Directory.CreateDirectory(Path.GetDirectoryName(LogPath)); } catch {}
             byte[] html = ReadEmbedded(RES_HTML);
             if (html == null) { Log("EMBEDDED HTML MISSING"); MessageBox.Show("内置网页文件缺失，请重新获取 exe 文件。", "galrivan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -132,12 +126,12 @@ internal class LiangChaLauncher
             Log("edge=" + (edge ?? "none"));
             if (!string.IsNullOrEmpty(edge))
             {
-                string localUri2 = new Uri(LiveHtmlPath).AbsoluteUri;
+                string localUri = new Uri(LiveHtmlPath).AbsoluteUri;
                 ProcessStartInfo psi = new ProcessStartInfo(edge);
                 psi.UseShellExecute = false;
                 // The dedicated --user-data-dir keeps this window separate from the user's normal
                 // Edge session. Its path is also what the window detection matches on.
-                psi.Arguments = "--no-first-run --no-default-browser-check --app=\"" + localUri2 + "\" --user-data-dir=\"" + profileDir + "\"";
+                psi.Arguments = "--no-first-run --no-default-browser-check --app=\"" + localUri + "\" --user-data-dir=\"" + profileDir + "\"";
                 try { Process.Start(psi); Log("edge launched: " + psi.Arguments); }
                 catch (Exception ex) { Log("edge start failed: " + ex); try { MessageBox.Show("启动 Edge 应用窗口失败，请检查 Edge 浏览器是否正常。\r\n\r\n" + ex.Message, "galrivan", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch {} }
             }
@@ -158,14 +152,12 @@ internal class LiangChaLauncher
                     foreach (Process p in edgesAfter)
                     {
                         try {
-                            string q = "root\\CIMV2";
-                            string s = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id;
-                            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(q, s))
+                            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + p.Id))
                             {
                                 foreach (ManagementObject mo in searcher.Get())
                                 {
                                     string cmd = mo["CommandLine"] as string;
-                                    if (cmd != null && cmd.Contains(profileDirCheck) && cmd.Contains("galrivan.html"))
+                                    if (cmd != null && cmd.Contains(profileDir) && cmd.Contains("galrivan.html"))
                                     { hasAppWindow = true; break; }
                                 }
                             }
@@ -308,9 +300,9 @@ internal class LiangChaLauncher
         Match m = Regex.Match(ver, @"v?(\d{4})\.(\d{2})\.(\d{2})\.(\d+)");
         if (m.Success)
         {
-            int y, mo, d, rr;
-            if (int.TryParse(m.Groups[1].Value, out y) && int.TryParse(m.Groups[2].Value, out mo) && int.TryParse(m.Groups[3].Value, out d) && int.TryParse(m.Groups[4].Value, out rr))
-                return y * 1000000000L + mo * 10000000L + d * 100000L + rr;
+            int y, mo, d, build;
+            if (int.TryParse(m.Groups[1].Value, out y) && int.TryParse(m.Groups[2].Value, out mo) && int.TryParse(m.Groups[3].Value, out d) && int.TryParse(m.Groups[4].Value, out build))
+                return y * 1000000000L + mo * 10000000L + d * 100000L + build;
         }
         // In the fallback, all digits are concatenated and parsed as an int. A digit string above
         // int.MaxValue, or one with no digits, yields 0.
@@ -346,8 +338,8 @@ internal class LiangChaLauncher
         {
             // Entries not marked "applied": true are ignored even if they carry a higher version.
             if (!ManifestBlockApplied(block)) continue;
-            Match mm = Regex.Match(block, @"""appVersion""\s*:\s*""([^""]+)""");
-            if (mm.Success) max = Math.Max(max, VersionNum(mm.Groups[1].Value));
+            Match m = Regex.Match(block, @"""appVersion""\s*:\s*""([^""]+)""");
+            if (m.Success) max = Math.Max(max, VersionNum(m.Groups[1].Value));
         }
         return max;
     }
@@ -358,8 +350,8 @@ internal class LiangChaLauncher
         foreach (string block in ExtractManifestBlocks())
         {
             if (!ManifestBlockApplied(block)) continue;
-            Match mm = Regex.Match(block, @"""syncVersion""\s*:\s*(\d+)");
-            if (mm.Success) max = Math.Max(max, int.Parse(mm.Groups[1].Value));
+            Match m = Regex.Match(block, @"""syncVersion""\s*:\s*(\d+)");
+            if (m.Success) max = Math.Max(max, int.Parse(m.Groups[1].Value));
         }
         return max;
     }
